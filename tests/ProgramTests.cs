@@ -93,7 +93,7 @@ namespace CMStatus.Tests
 
         [Theory]
         [InlineData("29,0,1,true,false\n64,0,0,true,false", true)]
-        [InlineData("29,0,0,true,false\n64,0,1,true,false", true)]
+        [InlineData("29,0,0,true,false\n64,0,2,true,false", true)]
         [InlineData("29,0,0,true,false\n64,0,0,true,false", false)]
         public void OverclockStatusIsReportedBeforeTheSync(string controls, bool overclocked)
         {
@@ -207,12 +207,12 @@ namespace CMStatus.Tests
         public void CoreOffsetIsBytes216To217TimesMinusByte218()
         {
             byte[] block = Block(2);
-            Put(block, CoreOffset, 2, 300);
+            Put(block, CoreOffset, 2, 600);
             block[CoreOffsetSign] = 1;
 
             Run run = Start(Controls, block);
 
-            Assert.Equal(-300m, run.Active[34]);
+            Assert.Equal(-600m, run.Active[34]);
         }
     }
 }
