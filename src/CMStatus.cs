@@ -96,7 +96,8 @@ namespace CMStatus
             try
             {
                 // Any exception from WMI, from indexing the byte array or from the SDK ends the
-                // method silently. Controls already tuned keep their new values.
+                // method and is written to the event log as an error. Controls already tuned keep
+                // their new values.
                 SetTuning = TuningLibrary.Instance;
                 //wmi BIOS
                 ManagementObject mo = new ManagementObject(@"root\WMI", "CLEVO_GET.InstanceName='ACPI\\PNP0C14\\0_0'", null);
@@ -292,7 +293,9 @@ namespace CMStatus
                     outlog.WriteEntry("Arg666^" + 3.ToString());
                 }
             }
-            catch {
+            catch (Exception ex)
+            {
+                outlog.WriteEntry(ex.Message, EventLogEntryType.Error);
             }
         }
 

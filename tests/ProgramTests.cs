@@ -165,13 +165,15 @@ namespace CMStatus.Tests
             Assert.Equal(0m, run.Active[29]);
         }
 
-        [Fact]
-        public void MissingFirmwareBlockEndsQuietly()
+        [Theory]
+        [InlineData(0, "CLEVO_GET.GetXMP.bin")]
+        [InlineData(100, "Index was outside the bounds of the array.")]
+        public void FailedFirmwareReadIsLoggedAsAnError(int length, string error)
         {
-            Run run = Start(Controls, null);
+            Run run = Start(Controls, length == 0 ? null : Block(2).Take(length).ToArray());
 
             Assert.Equal(0, run.ExitCode);
-            Assert.Empty(run.Entries);
+            Assert.Contains(error, run.Entries.Last());
             Assert.Equal(45m, run.Active[48]);
         }
 
