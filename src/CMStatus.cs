@@ -20,32 +20,32 @@ namespace CMStatus
 
         static void Main(string[] args)
         {
-            Boolean bXTU3SERVICError = false;
+            Boolean bXTU3SERVICERunning = false;
 
             // The event source and log name must match a registered source for WriteEntry to
             // succeed.
             outlog.Source = "PowerBIOSServer_Out";
             outlog.Log = "OutLog";
-            ServiceController Xtu3Sevice = new ServiceController();
-            Xtu3Sevice.ServiceName = "XTU3SERVICE";
-            if (Xtu3Sevice.Status == ServiceControllerStatus.Running)
+            ServiceController Xtu3Service = new ServiceController();
+            Xtu3Service.ServiceName = "XTU3SERVICE";
+            if (Xtu3Service.Status == ServiceControllerStatus.Running)
             {
-                bXTU3SERVICError = true;
+                bXTU3SERVICERunning = true;
                 GetCPUMemoryOC_status();
             }
             // The loop polls every 5 seconds with no limit. A stopped service is started, and
             // pending states are simply waited out.
-            while (bXTU3SERVICError == false)//檢查XTU3SERVICE直到服務.Running
+            while (bXTU3SERVICERunning == false)//檢查XTU3SERVICE直到服務.Running
             {
                 Thread.Sleep(5000);//等待5秒
-                Xtu3Sevice.Refresh();
-                if (Xtu3Sevice.Status == ServiceControllerStatus.Stopped)
+                Xtu3Service.Refresh();
+                if (Xtu3Service.Status == ServiceControllerStatus.Stopped)
                 {
-                    Xtu3Sevice.Start();
+                    Xtu3Service.Start();
                 }
-                else if (Xtu3Sevice.Status == ServiceControllerStatus.Running)
+                else if (Xtu3Service.Status == ServiceControllerStatus.Running)
                 {
-                    bXTU3SERVICError = true;
+                    bXTU3SERVICERunning = true;
                     GetCPUMemoryOC_status();
                 }
             }
