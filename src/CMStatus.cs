@@ -104,12 +104,9 @@ namespace CMStatus
                 // GetXMP returns an embedded object whose "bytes" property holds the firmware
                 // settings block.
                 ManagementBaseObject obj = mo.InvokeMethod("GetXMP", null, null);
-                var data = obj["Data"];
                 //bytes 31 format index : 0,256
-                Byte[] bytes = new Byte[256];
-                // The 256-byte buffer above is replaced by the array from WMI, so its length is
-                // whatever the firmware returns.
-                bytes = (Byte[])((ManagementBaseObject)obj["Data"])["bytes"];
+                // The array's length is whatever the firmware returns.
+                Byte[] bytes = (Byte[])((ManagementBaseObject)obj["Data"])["bytes"];
                 // The package version is little-endian in bytes 0 and 1. Version 1 returns before
                 // any control is touched, and any other version is logged and processed.
                 Int32 package_ver = (bytes[1] << 8) + bytes[0];
@@ -305,10 +302,9 @@ namespace CMStatus
         /// </summary>
         private static Boolean Set_TuningID(UInt32 ID, decimal value)
         {
-            Boolean rebootRequired = false;
             // The out argument of Tune overwrites this value. The caller receives only the success
             // flag from Tune.
-            rebootRequired = TuningControls.Find(x => x.Id == ID).RequiresReboot;
+            Boolean rebootRequired = TuningControls.Find(x => x.Id == ID).RequiresReboot;
             return SetTuning.Tune(ID, value, out rebootRequired);
         }
 
