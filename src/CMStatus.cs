@@ -122,7 +122,7 @@ namespace CMStatus
                 // Assembles a little-endian 32-bit value from bytes 192 to 195 in milliunits.
                 // Bytes 0x10, 0x27, 0x00, 0x00 give 10000, which becomes 10 after the division
                 // below.
-                BiosValue = (decimal)(((uint)bytes[195] << 24) + ((uint)bytes[194] << 16) + ((uint)bytes[193] << 8) | bytes[192]);
+                BiosValue = ((uint)bytes[195] << 24) + ((uint)bytes[194] << 16) + ((uint)bytes[193] << 8) | bytes[192];
 				
 				BiosValue /= 1000;
 				// A raw value of exactly 1000 means the value for control 48 comes from bytes 8 to
@@ -130,7 +130,7 @@ namespace CMStatus
 				// the active value.
 				if (BiosValue == 1)
 				{
-					decimal BiosValue58 = (decimal)(((uint)bytes[11] << 24) + ((uint)bytes[10] << 16) + ((uint)bytes[9] << 8) | bytes[8]);
+					decimal BiosValue58 = ((uint)bytes[11] << 24) + ((uint)bytes[10] << 16) + ((uint)bytes[9] << 8) | bytes[8];
 					BiosValue58 /= 1000;
 					if (TuningControls.Find(x => x.Id == 48) != null)
 					{
@@ -154,7 +154,7 @@ namespace CMStatus
                 outlog.WriteEntry("PL1=" + ActiveValue.ToString() + " B:" + BiosValue.ToString());
 
                 //C Tau 49==>3
-                BiosValue = (decimal)((bytes[203] << 8) | bytes[202]);
+                BiosValue = (bytes[203] << 8) | bytes[202];
                 // Byte pairs are little-endian: low byte first, high byte shifted by 8.
                 if (TuningControls.Find(x => x.Id == 66) != null)
                 {
@@ -166,7 +166,7 @@ namespace CMStatus
                 }
 
                 //if TAU != 0 save8~11 ,set PL2+TAU+ICCMax
-                BiosValue = (decimal)bytes[201];
+                BiosValue = bytes[201];
                 if (TuningControls.Find(x => x.Id == 49) != null)
                 {
                     ActiveValue = TuningControls.Find(x => x.Id == 49).ActiveValue;
@@ -178,7 +178,7 @@ namespace CMStatus
                     // left alone otherwise.
                     if (BiosValue == 1)
                     {
-                        BiosValue = (decimal)(((uint)bytes[200] << 24) + ((uint)bytes[199] << 16) + ((uint)bytes[198] << 8) | bytes[197]);
+                        BiosValue = ((uint)bytes[200] << 24) + ((uint)bytes[199] << 16) + ((uint)bytes[198] << 8) | bytes[197];
                         BiosValue /= 1000;//mW->W
                         if (TuningControls.Find(x => x.Id == 47) != null)
                         {
@@ -192,7 +192,7 @@ namespace CMStatus
                 }
 
                 //TVB Control 70==>0
-                BiosValue = (decimal)bytes[208];
+                BiosValue = bytes[208];
                 if (TuningControls.Find(x => x.Id == 29) != null)
                 {
                     ActiveValue = TuningControls.Find(x => x.Id == 29).ActiveValue;
@@ -209,7 +209,7 @@ namespace CMStatus
                         bCPU = false;
                 }
                 //TVB Control Cores 71==>1
-                BiosValue = (decimal)bytes[209];
+                BiosValue = bytes[209];
                 if (TuningControls.Find(x => x.Id == 30) != null)
                 {
                     ActiveValue = TuningControls.Find(x => x.Id == 30).ActiveValue;
@@ -220,7 +220,7 @@ namespace CMStatus
                 }
 
                 //TVB Offset GT 72==>2
-                BiosValue = (decimal)bytes[210];
+                BiosValue = bytes[210];
                 if (TuningControls.Find(x => x.Id == 31) != null)
                 {
                     ActiveValue = TuningControls.Find(x => x.Id == 31).ActiveValue;
@@ -230,7 +230,7 @@ namespace CMStatus
                     }
                 }
                 //TVB Offset Radio 73==>3
-                BiosValue = (decimal)bytes[211];
+                BiosValue = bytes[211];
                 if (TuningControls.Find(x => x.Id == 32) != null)
                 {
                     ActiveValue = TuningControls.Find(x => x.Id == 32).ActiveValue;
@@ -240,7 +240,7 @@ namespace CMStatus
                     }
                 }
                 //TVB Offset Memory 74==>4
-                BiosValue = (decimal)bytes[212];
+                BiosValue = bytes[212];
                 if (TuningControls.Find(x => x.Id == 76) != null)
                 {
                     ActiveValue = TuningControls.Find(x => x.Id == 76).ActiveValue;
@@ -251,7 +251,7 @@ namespace CMStatus
                 }
 
                 //PL2 CAP 54==>9
-                BiosValue = (decimal)((bytes[215] << 8) | bytes[214]);
+                BiosValue = (bytes[215] << 8) | bytes[214];
                 BiosValue /= 1000;
                 // Exists and Find != null test the same thing here. Only enabled controls are in
                 // the list.
@@ -264,11 +264,11 @@ namespace CMStatus
                     }
                 }
                 //Core OverClock -51 55==>0
-                BiosValue = (decimal)((bytes[217] << 8) | bytes[216]);
+                BiosValue = (bytes[217] << 8) | bytes[216];
                 // The magnitude comes from bytes 216 and 217, and the sign factor is byte 218
                 // negated. For example, 50 with byte 218 = 1 gives -50, and byte 218 = 0 always
                 // gives 0.
-                BiosValue *= (decimal)(bytes[218] * -1);
+                BiosValue *= bytes[218] * -1;
                 if (TuningControls.Exists(x => x.Id == 34) == true)
                 {
                     ActiveValue = TuningControls.Find(x => x.Id == 34).ActiveValue;
